@@ -8,7 +8,7 @@ using N90.Shared.Services;
 
 namespace N90.Service
 {
-    internal class Program
+    internal partial class Program
     {
         private static HardwareReader? hardwareReader;
         private static HidSender? hidSender;
@@ -56,10 +56,10 @@ namespace N90.Service
                     services.AddSingleton<HardwareDisplayService>();
                     services.AddSingleton<TemperatureUnitService>();
                     services.AddSingleton<LanguageService>();
-                    // In service mode HardwareData comes from the container as a bare instance,
-                    // without the sub-objects and show flags that InitHardwareData sets in console
-                    // mode.
-                    services.AddSingleton<HardwareData>();
+                    // The container hands over the HardwareData that InitHardwareData builds, as in
+                    // console mode.
+                    InitHardwareData();
+                    services.AddSingleton<HardwareData>(hardwareData!);
                 });
 
         private static async Task RunAsConsole()
@@ -173,8 +173,8 @@ namespace N90.Service
 
         private static string GetWeekdayString(DayOfWeek dayOfWeek)
         {
-            // languageService is never assigned in this class, so this call relies on it being set
-            // elsewhere first; any setting other than "en-US" yields Chinese names.
+            // languageService is set by the worker's constructor; any setting other than "en-US"
+            // yields Chinese names.
             if (languageService!.LoadLanguageSetting() == "en-US")
             {
                 return dayOfWeek switch

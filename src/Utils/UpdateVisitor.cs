@@ -1,8 +1,6 @@
 using LibreHardwareMonitor.Hardware;
 using System.ServiceProcess;
-using N90.Shared.Models.HID;
 using N90.Shared.Services;
-using N90.Shared.Constants;
 using N90.Service.Models;
 
 namespace N90.Service.Utils
