@@ -1120,6 +1120,12 @@ namespace N90.Service
 
         private void ReadConfiguredSensors(HardwareData data, bool useFahrenheit)
         {
+            var sensorSettings = _appSettings.GetSensorSettings();
+            if (sensorSettings.TryGetValue("selectedGpuSensor", out var selectedGpuSensor))
+            {
+                ReadGpuSensorData(selectedGpuSensor, data, useFahrenheit);
+            }
+            ReadFanSensors(sensorSettings, data);
         }
 
         private float? ReadSensorValue(string sensorKey)
@@ -1286,6 +1292,7 @@ namespace N90.Service
                 }
 
                 _sensorsDiscovered = true;
+                LogHardwareSummary();
             }
             catch (Exception ex)
             {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using N90.Service.Models;
+using N90.Shared;
 using Xunit;
 
 // setting.json, the registry stand-in and the stand-ins' variables are shared by every test.
@@ -99,6 +100,19 @@ namespace N90.Service.Tests
             var packets = Packets();
             Assert.Contains(packets, p => p[2] == 0x70);
             return packets;
+        }
+
+        /// <summary>
+        /// A HardwareData with every reading built and hidden, as the tests start it.
+        /// </summary>
+        public static HardwareData NewHardwareData()
+        {
+            var data = new HardwareData();
+            foreach (var property in typeof(HardwareData).GetProperties())
+            {
+                property.SetValue(data, Activator.CreateInstance(property.PropertyType));
+            }
+            return data;
         }
 
         public void Dispose()
