@@ -41,6 +41,7 @@ public class HidSender
         {
             // 枚举设备
             var devices = HidDevices.Enumerate(vid, pid);
+            device?.CloseDevice();
             // Takes only the first matching device. If none is found, device stays null and later
             // sends keep retrying the open.
             device = devices.FirstOrDefault();
@@ -86,7 +87,7 @@ public class HidSender
     ///     发送数据
     /// </summary>
     /// <param name="data"></param>
-    public async void SendData(HardwareData data, byte temperatureCelsiusCode)
+    public void SendData(HardwareData data, byte temperatureCelsiusCode)
     {
         if (data.Date.show)
         {

@@ -39,6 +39,18 @@ namespace N90.Service.Tests
         }
 
         [Fact]
+        public void SendDataFailureReachesTheCaller()
+        {
+            using var state = new SharedState();
+            state.PlugInDevice();
+            var data = SharedState.NewHardwareData();
+            data.CPUTemperature.show = true;
+            data.CPUTemperature.value = null;
+
+            Assert.Throws<InvalidOperationException>(() => new HidSender(20785, 8199).SendData(data, 0));
+        }
+
+        [Fact]
         public void CustomTextIsSentInIndexedChunks()
         {
             using var state = new SharedState();
