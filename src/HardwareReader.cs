@@ -214,7 +214,6 @@ namespace N90.Service
             // 使用用户选择的传感器
             var selectedTempSensor = _appSettings.SelectedCpuTempSensor;
             var selectedUsageSensor = _appSettings.SelectedCpuUsageSensor;
-            var selectedVoltageSensor = _appSettings.SelectedCpuVoltageSensor;
             var selectedFanSensor = _appSettings.SelectedCpuFanSensor;
             
             int fanCount = 0;
@@ -247,14 +246,14 @@ namespace N90.Service
                         if (ShouldUseCpuFanSensor(sensor, selectedFanSensor, fanCount))
                         {
                             data.CPUFanSpeed.value = sensor.Value.GetValueOrDefault();
-                            fanCount++;
                         }
+                        fanCount++;
                         break;
                     case SensorType.Power:
-                        if (ShouldUseCpuVoltageSensor(sensor, selectedVoltageSensor))
+                        // The voltage selection names a Voltage sensor, so the Power sensor
+                        // takes the default pick.
+                        if (ShouldUseCpuVoltageSensor(sensor, string.Empty))
                         {
-                            // The voltage selection decides which Power sensor is used here, and
-                            // the value is stored as CPUPower.
                             data.CPUPower.value = sensor.Value.GetValueOrDefault();
                         }
                         break;
@@ -274,8 +273,9 @@ namespace N90.Service
                 return sensor.Name.Contains(cleanSensorName, StringComparison.OrdinalIgnoreCase);
             }
 
-            // Default behavior: Use Package or first temperature sensor
-            return sensor.Name.Contains("Package");
+            // Default behavior: Use Package or, on a CPU without one, the first temperature sensor
+            var temperatures = sensor.Hardware.Sensors.Where(s => s.SensorType == SensorType.Temperature);
+            return sensor.Name.Contains("Package") || (!temperatures.Any(s => s.Name.Contains("Package")) && temperatures.First() == sensor);
         }
 
         private bool ShouldUseCpuUsageSensor(ISensor sensor, string selectedSensor)
@@ -1338,8 +1338,9 @@ namespace N90.Service
                 // Validate and update sensor configuration based on available sensors
                 ValidateAndUpdateSensorConfiguration();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ex.LogExceptionWithCaller("Error reloading configuration");
             }
         }
 
@@ -1384,8 +1385,9 @@ namespace N90.Service
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ex.LogExceptionWithCaller("Error validating sensor configuration");
             }
         }
 
@@ -1445,7 +1447,7 @@ namespace N90.Service
         private string FindFirstSensorByHardwareType(string hardwareType)
         {
             return _availableSensors.FirstOrDefault(kvp => 
-                kvp.Key.StartsWith(hardwareType, StringComparison.OrdinalIgnoreCase)).Key;
+                kvp.Value.Hardware.HardwareType.ToString().StartsWith(hardwareType, StringComparison.OrdinalIgnoreCase)).Key;
         }
 
         /// <summary>

@@ -142,6 +142,28 @@ namespace N90.Service.Tests
         }
 
         [Fact]
+        public void CpuWithoutPackageTemperatureAndAVoltageChoice()
+        {
+            using var state = new SharedState();
+            state.WriteSensors("""
+                [ { "type": "Cpu", "name": "Ryzen", "sensors": [
+                    { "type": "Temperature", "name": "Core (Tctl/Tdie)", "value": 61 },
+                    { "type": "Temperature", "name": "CCD1 (Tdie)", "value": 58 },
+                    { "type": "Voltage", "name": "CPU Core", "value": 1.25 },
+                    { "type": "Power", "name": "Package", "value": 76 },
+                    { "type": "Power", "name": "CPU Cores", "value": 40 } ] } ]
+                """);
+            state.WriteSettings("""{ "selectedCpuVoltageSensor": "Ryzen_Voltage_CPU Core" }""");
+
+            var data = new HardwareReader().ReadHardwareData(SharedState.NewHardwareData());
+
+            // The first temperature stands in for a missing Package one; the voltage choice does
+            // not pick the power sensor.
+            Assert.Equal(61, data.CPUTemperature.value);
+            Assert.Equal(76, data.CPUPower.value);
+        }
+
+        [Fact]
         public void UnnamedThroughputSensorsAreDownloadThenUpload()
         {
             using var state = new SharedState();
