@@ -87,7 +87,7 @@ public class HidSender
     ///     发送数据
     /// </summary>
     /// <param name="data"></param>
-    public void SendData(HardwareData data, byte temperatureCelsiusCode)
+    public void SendData(HardwareData data, byte temperatureUnitCode)
     {
         if (data.Date.show)
         {
@@ -176,7 +176,7 @@ public class HidSender
             byte[] dataPacket = // 4B_xx_xx_03_T_th_tl
             [
                 0x00, 0x00, data.CPUTemperature.type, 0x03, // 头部
-                temperatureCelsiusCode, // 温度单位（°C/°F）
+                temperatureUnitCode, // 温度单位（°C/°F）
                 .. BitConverter.GetBytes((short)(data.CPUTemperature.value.Value * 100)) // 温度值
             ];
             Logger.LogInfo($"CPU温度: {data.CPUTemperature.value}");
@@ -262,7 +262,7 @@ public class HidSender
             byte[] dataPacket = // 4B_xx_xx_03_T_th_tl
             [
                 0x00, 0x00, data.GPUTemperature.type, 0x03, // 头部
-                temperatureCelsiusCode, // 温度单位（°C/°F）
+                temperatureUnitCode, // 温度单位（°C/°F）
                 .. BitConverter.GetBytes((short)(data.GPUTemperature.value.Value * 100)) // 温度值
             ];
             Logger.LogInfo($"GPU温度: {data.GPUTemperature.value}");
@@ -376,7 +376,7 @@ public class HidSender
             byte[] dataPacket = // 4B_xx_xx_03_T_th_tl
             [
                 0x00, 0x00, data.HDDTemperature.type, 0x03, // 头部
-                temperatureCelsiusCode, // 温度单位（°C/°F）
+                temperatureUnitCode, // 温度单位（°C/°F）
                 .. BitConverter.GetBytes((short)(data.HDDTemperature.value.Value * 100)) // 温度值
             ];
             Logger.LogInfo($"HDD温度: {data.HDDTemperature.value}");
