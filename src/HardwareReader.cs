@@ -115,12 +115,12 @@ namespace N90.Service
         }
         private void ProcessSubHardware(HardwareData data, IHardware[] hardware, bool useFahrenheit = false)
         {
-            foreach (var s in hardware)
+            foreach (var subHardware in hardware)
             {
-                s.Update();
-                if (s.HardwareType == HardwareType.SuperIO)
+                subHardware.Update();
+                if (subHardware.HardwareType == HardwareType.SuperIO)
                 {
-                    ProcessSuperIO(s, data);
+                    ProcessSuperIO(subHardware, data);
                 }
             }
         }
@@ -821,9 +821,9 @@ namespace N90.Service
 
                 // Log sensor summary
                 Logger.LogInfo($"Sensors: {validSensors}/{totalSensors} valid");
-                foreach (var sensor in sensorTypeCounts.OrderByDescending(x => x.Value).Take(10))
+                foreach (var sensorType in sensorTypeCounts.OrderByDescending(x => x.Value).Take(10))
                 {
-                    Logger.LogInfo($"  {sensor.Key}: {sensor.Value} sensor(s)");
+                    Logger.LogInfo($"  {sensorType.Key}: {sensorType.Value} sensor(s)");
                 }
 
                 Logger.LogInfo("=== END SUMMARY ===");
@@ -1392,13 +1392,13 @@ namespace N90.Service
         }
 
         /// <summary>
-        /// Finds the first available sensor for a given type
+        /// Finds the first available sensor for a given setting
         /// </summary>
-        private string FindFallbackSensor(string sensorType)
+        private string FindFallbackSensor(string settingKey)
         {
             try
             {
-                switch (sensorType)
+                switch (settingKey)
                 {
                     // The Network fallback searches sensor-type segments. No SensorType is named
                     // "Network", so it usually finds nothing and returns null.
@@ -1426,7 +1426,7 @@ namespace N90.Service
             }
             catch (Exception ex)
             {
-                ex.LogExceptionWithCaller($"Error finding fallback sensor for {sensorType}");
+                ex.LogExceptionWithCaller($"Error finding fallback sensor for {settingKey}");
                 return null;
             }
         }
