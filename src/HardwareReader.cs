@@ -111,7 +111,7 @@ namespace N90.Service
                 }
 
             }
-            return (data);
+            return data;
         }
         private void ProcessSubHardware(HardwareData data, IHardware[] hardware, bool useFahrenheit = false)
         {
@@ -228,7 +228,7 @@ namespace N90.Service
                             {
                                 // Fahrenheit = C × 9/5 + 32. For example, 50 °C becomes 122 °F. A
                                 // null reading becomes 0 °C, which is 32 °F.
-                                data.CPUTemperature.value = (sensor.Value.GetValueOrDefault() * 9f / 5f) + 32;
+                                data.CPUTemperature.value = ConvertToFahrenheit(sensor.Value.GetValueOrDefault());
                             }
                             else
                             {
@@ -431,7 +431,7 @@ namespace N90.Service
         {
 
             // 将B/s转换为KB/s
-            var speedKB = (double)(sensor.Value ?? 0) / 1024.0;
+            var speedKB = (sensor.Value ?? 0) / 1024.0;
 
             // Check if sensor name contains upload/download keywords
             if (sensor.Name.Contains("Upload") || sensor.Name.Contains("Sent") || sensor.Name.Contains("Tx"))
@@ -559,7 +559,7 @@ namespace N90.Service
                         // the list sets the GPU temperature.
                         if (useFahrenheit)
                         {
-                            data.GPUTemperature.value = (sensor.Value.GetValueOrDefault() * 9f / 5f) + 32;
+                            data.GPUTemperature.value = ConvertToFahrenheit(sensor.Value.GetValueOrDefault());
                         }
                         else
                         {
@@ -711,59 +711,55 @@ namespace N90.Service
             // 直接处理当前硬盘硬件的数据
 
             // 直接处理当前硬盘硬件的传感器
+            foreach (var sensor in hardware.Sensors)
             {
-                foreach (var sensor in hardware.Sensors)
+                switch (sensor.SensorType)
                 {
-                    {
-                        switch (sensor.SensorType)
+                    case SensorType.Temperature:
+                        if (useFahrenheit)
                         {
-                            case SensorType.Temperature:
-                                if (useFahrenheit)
-                                {
-                                    data.HDDTemperature.value = ConvertToFahrenheit(sensor.Value.GetValueOrDefault());
-                                }
-                                else
-                                {
-                                    data.HDDTemperature.value = sensor.Value.GetValueOrDefault();
-                                }
-                                break;
-                            case SensorType.Load:
-                                // LibreHardwareMonitor提供的Load传感器包括：
-                                // - "Total Activity": 总磁盘活动百分比
-                                // - "Activity": 当前磁盘活动
-                                // - "Used Space": 磁盘空间使用率（这是我们需要的）
-                                if (sensor.Name.Equals("Used Space", StringComparison.OrdinalIgnoreCase))
-                                {
-                                    data.HDDUsage.value = sensor.Value.GetValueOrDefault();
-                                }
-                                break;
-                            case SensorType.Data:
-                                // 有些存储设备可能使用Data类型的传感器来表示使用量（GB）
-                                // 但我们需要的是百分比，应该查找"Used Space"传感器
-                                if (sensor.Name.Equals("Used Space", StringComparison.OrdinalIgnoreCase))
-                                {
-                                    data.HDDUsage.value = sensor.Value.GetValueOrDefault();
-                                }
-                                break;
-                            case SensorType.Level:
-                                // 某些存储设备可能提供Level类型的传感器来表示存储使用情况（百分比）
-                                // 优先选择"Used Space"传感器，这直接反映已使用的存储空间百分比
-                                if (sensor.Name.Equals("Used Space", StringComparison.OrdinalIgnoreCase))
-                                {
-                                    data.HDDUsage.value = sensor.Value.GetValueOrDefault();
-                                }
-                                break;
-                            default:
-                                // 检查其他可能表示存储使用情况的传感器
-                                if (sensor.Name.Contains("Used Space", StringComparison.OrdinalIgnoreCase) ||
-                                    sensor.Name.Contains("Usage", StringComparison.OrdinalIgnoreCase) ||
-                                    (sensor.Name.Contains("Used", StringComparison.OrdinalIgnoreCase) && sensor.Name.Contains("%", StringComparison.OrdinalIgnoreCase)))
-                                {
-                                    data.HDDUsage.value = sensor.Value.GetValueOrDefault();
-                                }
-                                break;
+                            data.HDDTemperature.value = ConvertToFahrenheit(sensor.Value.GetValueOrDefault());
                         }
-                    }
+                        else
+                        {
+                            data.HDDTemperature.value = sensor.Value.GetValueOrDefault();
+                        }
+                        break;
+                    case SensorType.Load:
+                        // LibreHardwareMonitor提供的Load传感器包括：
+                        // - "Total Activity": 总磁盘活动百分比
+                        // - "Activity": 当前磁盘活动
+                        // - "Used Space": 磁盘空间使用率（这是我们需要的）
+                        if (sensor.Name.Equals("Used Space", StringComparison.OrdinalIgnoreCase))
+                        {
+                            data.HDDUsage.value = sensor.Value.GetValueOrDefault();
+                        }
+                        break;
+                    case SensorType.Data:
+                        // 有些存储设备可能使用Data类型的传感器来表示使用量（GB）
+                        // 但我们需要的是百分比，应该查找"Used Space"传感器
+                        if (sensor.Name.Equals("Used Space", StringComparison.OrdinalIgnoreCase))
+                        {
+                            data.HDDUsage.value = sensor.Value.GetValueOrDefault();
+                        }
+                        break;
+                    case SensorType.Level:
+                        // 某些存储设备可能提供Level类型的传感器来表示存储使用情况（百分比）
+                        // 优先选择"Used Space"传感器，这直接反映已使用的存储空间百分比
+                        if (sensor.Name.Equals("Used Space", StringComparison.OrdinalIgnoreCase))
+                        {
+                            data.HDDUsage.value = sensor.Value.GetValueOrDefault();
+                        }
+                        break;
+                    default:
+                        // 检查其他可能表示存储使用情况的传感器
+                        if (sensor.Name.Contains("Used Space", StringComparison.OrdinalIgnoreCase) ||
+                            sensor.Name.Contains("Usage", StringComparison.OrdinalIgnoreCase) ||
+                            (sensor.Name.Contains("Used", StringComparison.OrdinalIgnoreCase) && sensor.Name.Contains("%", StringComparison.OrdinalIgnoreCase)))
+                        {
+                            data.HDDUsage.value = sensor.Value.GetValueOrDefault();
+                        }
+                        break;
                 }
             }
         }
